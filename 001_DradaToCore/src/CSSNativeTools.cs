@@ -20,9 +20,8 @@ public static class CSSNativeTools
 
     public static IReadOnlyList<ToolControlCapability> AdditionalControls(string slug)
     {
-        // These textarea controls are declared non-worker, and each default matches the fallback
-        // the tool itself uses.
-        static ToolControlCapability T(string id, string label, string value) => new(id, null, "textarea", label, worker: false, value: value);
+        // Each textarea's default matches the fallback the tool itself uses.
+        static ToolControlCapability T(string id, string label, string value) => new(id, null, "textarea", label, null, null, null, null, Default: value);
         return slug switch
         {
             "gradient" => [T("gradient-stops", "Color stops (color position per line)", "#16a36a 0\n#1d4ed8 100")],

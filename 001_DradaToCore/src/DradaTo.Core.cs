@@ -120,3 +120,20 @@ public static class ToolCopy
         _ => "Run this utility locally in DradaTo."
     };
 }
+
+public sealed class WorkspaceLink
+{
+    [JsonPropertyName("title")] public string Title { get; set; } = "";
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+}
+
+public sealed class WorkspaceHomeSettings
+{
+}
+
+public interface ISessionVault
+{
+    Task<string> LoadAsync();
+    Task SaveAsync(string cookieHeader);
+    Task ClearAsync();
+}

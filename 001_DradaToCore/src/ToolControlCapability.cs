@@ -17,10 +17,10 @@ public sealed record ToolControlCapability(
     [property: JsonPropertyName("multiple")] bool? Multiple,
     [property: JsonPropertyName("required")] bool? Required,
     [property: JsonPropertyName("default")] string? Default,
-    [property: JsonPropertyName("min")] string? Min,
-    [property: JsonPropertyName("max")] string? Max,
-    [property: JsonPropertyName("step")] string? Step,
-    [property: JsonPropertyName("options")] IReadOnlyList<ToolSelectOptionCapability>? Options);
+    [property: JsonPropertyName("min")] string? Min = null,
+    [property: JsonPropertyName("max")] string? Max = null,
+    [property: JsonPropertyName("step")] string? Step = null,
+    [property: JsonPropertyName("options")] IReadOnlyList<ToolSelectOptionCapability>? Options = null);
 
 /// <summary>
 /// One option in a select/dropdown control.
