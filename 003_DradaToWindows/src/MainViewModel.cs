@@ -494,7 +494,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
             var configuredControl = control;
             if (identifier == "recipe-operation")
-                configuredControl = control with { Options = [.. DataRecipeStore.Operations.Select(operation => new ToolSelectOptionCapability(operation.Id, operation.Label))] };
+                configuredControl = control with { Options = [.. DataRecipeStore.Operations.Select(operation => new ToolSelectOptionCapability(operation.Operation, operation.Label))] };
             if (identifier == "recipe-saved-list")
             {
                 var recipes = DataRecipeStore.All();
