@@ -524,19 +524,19 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 "[{\"type\":\"parse-json\",\"options\":{}},{\"type\":\"redact-secrets\",\"options\":{\"keys\":\"password, secret, token, apiKey, authorization, credential\"}}]")));
         if (TextNumberNativeTools.Slugs.Contains(tool.Slug))
         {
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-run", tool.Slug == "random" ? "Generate" : "Process", execution: "execute")));
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-clear", "Clear", execution: "accessory")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-run", tool.Slug == "random" ? "Generate" : "Process", "", Role: "execute")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-clear", "Clear", "", Role: "accessory")));
         }
         else if (tool.Category == "Reference")
         {
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability("reference-search", "Search reference", execution: "execute")));
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability("reference-clear", "Clear", execution: "accessory")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability("reference-search", "Search reference", "", Role: "execute")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability("reference-clear", "Clear", "", Role: "accessory")));
         }
         else if (CalculatorNativeTools.Slugs.Contains(tool.Slug))
         {
             var primary = tool.Slug == "calculator" ? "Calculate" : tool.Slug == "nianlvli" ? "Project interest" : "Calculate subnet";
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-run", primary, execution: "execute")));
-            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-clear", "Clear", execution: "accessory")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-run", primary, "", Role: "execute")));
+            ToolActions.Add(new ToolActionViewModel(new ToolActionCapability(tool.Slug + "-clear", "Clear", "", Role: "accessory")));
         }
         else foreach (var action in capability.Actions)
             ToolActions.Add(new ToolActionViewModel(action));
@@ -808,6 +808,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // instead of text with replacement characters.
         try { ToolInput = new UTF8Encoding(false, true).GetString(bytes); }
         catch (DecoderFallbackException) { ToolInput = Convert.ToBase64String(bytes); }
+        // RunTool reads the input back from the first text control, so the file goes there too.
+        ToolControls.FirstOrDefault(control => control.IsMultiline || control.Kind is "text" or "url" or "email" or "password" or "search")?.SetValue(ToolInput);
         StatusMessage = "Loaded " + Path.GetFileName(dialog.FileName) + " locally";
         // Loading SQL into the lineage tool runs dialect detection at once. A confident match
         // selects that dialect and runs the analysis. Otherwise the mode is reset to auto-detect
