@@ -1,11 +1,11 @@
 // Runs one catalog tool through ToolEngine, as the desktop app does:
-// dotnet run --project examples/DradaTo.Example -- SLUG [INPUT] [--secondary TEXT] [--mode N] [--set ID=VALUE]... [--file ID=PATH]... [--action ID]
+// dotnet run --project examples/DradaTo.Example -- SLUG [INPUT] [--secondary TEXT] [--mode N] [--dialect ID] [--set ID=VALUE]... [--file ID=PATH]... [--action ID]
 using System.Globalization;
 using DradaTo.Core;
 
 if (args.Length == 0)
 {
-    Console.Error.WriteLine("Usage: SLUG [INPUT] [--secondary TEXT] [--mode N] [--set ID=VALUE]... [--file ID=PATH]... [--action ID]");
+    Console.Error.WriteLine("Usage: SLUG [INPUT] [--secondary TEXT] [--mode N] [--dialect ID] [--set ID=VALUE]... [--file ID=PATH]... [--action ID]");
     return 1;
 }
 try
@@ -25,6 +25,7 @@ try
             case "--secondary": secondary = value; break;
             case "--mode": options.Mode = int.Parse(value, CultureInfo.InvariantCulture); break;
             case "--action": options.ActionId = value; break;
+            case "--dialect": options.Dialect = value; options.Mode = SqlDialectDetector.ModeIndex(value); break;
             case "--set": options.ControlValues[id] = text; break;
             case "--file":
                 if (!options.Files.TryGetValue(id, out var files)) options.Files[id] = files = [];
