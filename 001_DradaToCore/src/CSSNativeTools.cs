@@ -265,7 +265,7 @@ public static class CSSNativeTools
         // first ')', so nested parentheses inside :where are only partly removed. Pseudo-elements
         // are counted in the type column. For "#app .card:hover > h2" the result is (1,2,1).
         var rows = V(o, "cs-specificity-input", "#app .card:hover > h2\n:where(.shell) [data-state=open]").Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(selector => { var core = Regex.Replace(selector, @":where\([^\)]*\)", ""); var ids = Regex.Matches(core, @"#[A-Za-z_][\w-]*").Count; var classes = Regex.Matches(core, @"\.[A-Za-z_][\w-]*|\[[^\]]+\]|:(?!:)[A-Za-z_-]+(?:\([^\)]*\))?").Count; var types = Regex.Matches(core, @"(?:^|[\s>+~])([A-Za-z][\w-]*)|::[A-Za-z_-]+").Count; return (selector, ids, classes, types); }).ToList();
+            .Select(selector => { var core = Regex.Replace(selector, @":where\([^\)]*\)", ""); var ids = Regex.Matches(core, @"#[A-Za-z_][\w-]*").Count; var classes = Regex.Matches(core, @"\.[A-Za-z_][\w-]*|\[[^\]]+\]|(?<!:):(?!:)[A-Za-z_-]+(?:\([^\)]*\))?").Count; var types = Regex.Matches(core, @"(?:^|[\s>+~])([A-Za-z][\w-]*)|::[A-Za-z_-]+").Count; return (selector, ids, classes, types); }).ToList();
         // Sorts by ids, then classes, then types, all descending. OrderBy is stable, so tied
         // selectors keep their input order.
         if (o.IsChecked("cs-specificity-sort", false)) rows = rows.OrderByDescending(x => x.ids).ThenByDescending(x => x.classes).ThenByDescending(x => x.types).ToList();
