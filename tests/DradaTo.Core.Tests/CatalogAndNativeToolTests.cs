@@ -39,9 +39,9 @@ public class CatalogAndNativeToolTests
             Assert.NotEqual(generic, tool.Subtitle);
             Assert.NotEmpty(ToolCapabilityContract.For(tool.Slug).ExecutableActions);
             try { ToolEngine.Run(tool, "", "", Defaults(tool.Slug)); }
-            catch (Exception exception) when (exception.GetType() != typeof(ArgumentException))
+            catch (Exception exception)
             {
-                failures.Add($"{tool.Slug}: {exception.GetType().Name}: {exception.Message}");
+                if (exception.GetType() != typeof(ArgumentException)) failures.Add($"{tool.Slug}: {exception.GetType().Name}: {exception.Message}");
             }
         }
         Assert.Empty(failures);
