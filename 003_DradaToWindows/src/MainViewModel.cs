@@ -542,11 +542,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             ToolActions.Add(new ToolActionViewModel(action));
         // The first two text-like or multiline controls take the place of the older primary and
         // secondary inputs. This order must match SynchronizeLegacyInputsFromContract, which reads
-        // them back in the same order.
+        // them back in the same order. A control's own default is kept.
         var firstText = ToolControls.Where(control => control.IsMultiline || control.Kind is "text" or "url" or "email" or "password" or "search").ToArray();
-        if (firstText.Length > 0)
+        if (firstText.Length > 0 && firstText[0].Value.Length == 0)
             firstText[0].Value = ToolInput;
-        if (firstText.Length > 1)
+        if (firstText.Length > 1 && firstText[1].Value.Length == 0)
             firstText[1].Value = SecondaryInput;
 
         void AddControl(
