@@ -42,9 +42,9 @@ public static class ToolCapabilityContract
             ?? throw new InvalidOperationException("Tool capability resource missing.");
         var envelope = JsonSerializer.Deserialize<ToolCapabilityEnvelope>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new InvalidOperationException("Tool capability resource is invalid.");
-        // Both the declared count and the actual list must equal 315, so adding or removing a tool
+        // Both the declared count and the actual list must equal 21, so adding or removing a tool
         // means updating this number too.
-        if (envelope.SchemaVersion != 1 || envelope.ToolCount != 315 || envelope.Tools.Count != 315)
+        if (envelope.SchemaVersion != 1 || envelope.ToolCount != 21 || envelope.Tools.Count != 21)
             throw new InvalidOperationException("Tool capability resource has the wrong schema or tool count.");
         var tools = envelope.Tools.ToDictionary(item => item.Slug, StringComparer.Ordinal);
         // ToDictionary already throws on a duplicate key, so this check only adds a clearer
