@@ -24,7 +24,7 @@ try
         {
             case "--secondary": secondary = value; break;
             case "--mode": options.Mode = int.Parse(value, CultureInfo.InvariantCulture); break;
-            case "--action": options.ActionId = value; break;
+            case "--action": (options.ActionId, options.ActionLabel) = (value, ToolCapabilityContract.For(tool.Slug).Actions.FirstOrDefault(action => action.Id == value)?.Label ?? ""); break;
             case "--dialect": options.Dialect = value; options.Mode = SqlDialectDetector.ModeIndex(value); break;
             case "--set": options.ControlValues[id] = text; break;
             case "--file":
