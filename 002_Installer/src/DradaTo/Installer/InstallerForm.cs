@@ -41,7 +41,7 @@ internal sealed class InstallerForm : Form
         Controls.Add(side);
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(42, 38, 42, 30) };
-        Controls.Add(body);
+        Controls.Add(body); body.BringToFront(); // the front control docks last, so Fill takes what the side panel leaves
 
         var eyebrow = Label("NATIVE WINDOWS APP", 9F, FontStyle.Bold, Green);
         eyebrow.AutoSize = true;
@@ -131,10 +131,10 @@ internal sealed class InstallerForm : Form
         _status.Text = "Installing the native application…";
         try
         {
-            // BeginInvoke queues each status change on the UI thread, so the callback works no
-            // matter which thread calls it.
+            // Invoke runs each status change on the UI thread, at once when called there, so the
+            // callback works no matter which thread calls it and none lands after the final status.
             await InstallService.InstallAsync(_desktopShortcut.Checked, message =>
-                BeginInvoke(() => _status.Text = message));
+                Invoke(() => _status.Text = message));
             // Marquee ignores Value; switching back to Continuous lets 100 show as a full bar.
             _progress.Style = ProgressBarStyle.Continuous;
             _progress.Value = 100;
