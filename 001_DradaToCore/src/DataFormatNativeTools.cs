@@ -233,7 +233,7 @@ public static class DataFormatNativeTools
     /// both caught. data: URLs are allowed only when they are images.
     /// </summary>
     static bool ScriptScheme(string value){var url=new string(WebUtility.HtmlDecode(value).Where(c=>c>' '&&c!='\u007f').ToArray()).ToLowerInvariant();return url.StartsWith("javascript:",StringComparison.Ordinal)||url.StartsWith("vbscript:",StringComparison.Ordinal)||(url.StartsWith("data:",StringComparison.Ordinal)&&!url.StartsWith("data:image/",StringComparison.Ordinal));}
-    static string CsvCell(string value)=>value.IndexOfAny(new[]{',','"','\n'})<0?value:"\""+value.Replace("\"","\"\"",StringComparison.Ordinal)+"\"";
+    internal static string CsvCell(string value)=>value.IndexOfAny(new[]{',','"','\n'})<0?value:"\""+value.Replace("\"","\"\"",StringComparison.Ordinal)+"\"";
     /// <summary>
     /// G10 keeps the output short and independent of culture. For example 1/3 prints as
     /// 0.3333333333.

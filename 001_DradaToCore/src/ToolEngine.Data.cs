@@ -40,12 +40,10 @@ public static partial class ToolEngine
             table = session.Query(query);
         }
         finally { folder.Delete(true); }
-        var lines = table.Rows.Select(row => string.Join(",", row.Select(cell => CsvField(cell ?? ""))));
-        return new(string.Join(Environment.NewLine, lines.Prepend(string.Join(",", table.Columns.Select(CsvField)))),
+        var lines = table.Rows.Select(row => string.Join(",", row.Select(cell => DataFormatNativeTools.CsvCell(cell ?? ""))));
+        return new(string.Join(Environment.NewLine, lines.Prepend(string.Join(",", table.Columns.Select(DataFormatNativeTools.CsvCell)))),
             $"Query returned {table.Rows.Count} row(s) and {table.Columns.Count} column(s)");
     }
-
-    static string CsvField(string value) => value.IndexOfAny([',', '"', '\n', '\r']) < 0 ? value : "\"" + value.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
 
     static ToolResult RunDataRecipe(string input, ToolOptions options)
     {
@@ -159,8 +157,8 @@ public static partial class ToolEngine
             throw new ArgumentException("Enter a JSON array of objects to convert to CSV.");
         var headers = rows.SelectMany(row => ((JsonObject)row!).Select(pair => pair.Key)).Distinct(StringComparer.Ordinal).ToList();
         string Cell(JsonNode? node) => node is null ? "" : node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node.ToJsonString(FlatJson);
-        return string.Join(Environment.NewLine, rows.Select(row => string.Join(",", headers.Select(header => CsvField(Cell(((JsonObject)row!)[header])))))
-            .Prepend(string.Join(",", headers.Select(CsvField))));
+        return string.Join(Environment.NewLine, rows.Select(row => string.Join(",", headers.Select(header => DataFormatNativeTools.CsvCell(Cell(((JsonObject)row!)[header])))))
+            .Prepend(string.Join(",", headers.Select(DataFormatNativeTools.CsvCell))));
     }
 
     /// <summary>
