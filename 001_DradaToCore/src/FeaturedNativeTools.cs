@@ -31,8 +31,8 @@ public static class FeaturedNativeTools
 
     // Relaxed escaping keeps non-ASCII text readable in the output; quotes and control characters
     // are still escaped.
-    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    internal static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    internal static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static string Require(string value, string what) => string.IsNullOrWhiteSpace(value) ? throw new ArgumentException($"Enter {what} to process.") : value;
 

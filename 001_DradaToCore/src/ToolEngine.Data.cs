@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -18,8 +17,6 @@ public static partial class ToolEngine
     /// The steps the app shows in a new Data Recipe; also the fallback when no steps are sent.
     /// </summary>
     const string DefaultRecipeSteps = "[{\"type\":\"parse-json\",\"options\":{}},{\"type\":\"redact-secrets\",\"options\":{\"keys\":\"password, secret, token, apiKey, authorization, credential\"}}]";
-    static readonly JsonSerializerOptions PrettyJson = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    static readonly JsonSerializerOptions FlatJson = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static ToolResult RunDataLab(string input, ToolOptions options)
     {
@@ -103,24 +100,24 @@ public static partial class ToolEngine
     }
 
     static string RecipeDocument(string name, JsonArray steps) =>
-        new JsonObject { ["format"] = "dradato-data-recipe", ["name"] = name, ["steps"] = steps }.ToJsonString(PrettyJson);
+        new JsonObject { ["format"] = "dradato-data-recipe", ["name"] = name, ["steps"] = steps }.ToJsonString(FeaturedNativeTools.Indented);
 
     static string RecipeStep(string type, string text, Func<string, string, string> option) => type switch
     {
-        "parse-json" => ParseJson(text)?.ToJsonString(PrettyJson) ?? "null",
-        "sort-json" => SortJson(ParseJson(text))?.ToJsonString(PrettyJson) ?? "null",
+        "parse-json" => ParseJson(text)?.ToJsonString(FeaturedNativeTools.Indented) ?? "null",
+        "sort-json" => SortJson(ParseJson(text))?.ToJsonString(FeaturedNativeTools.Indented) ?? "null",
         "jsonpath" => JsonPath(ParseJson(text), option("path", "$")),
         "json-to-csv" => JsonToCsv(ParseJson(text)),
         "csv-to-json" => DataFormatNativeTools.Run("csvconverter", text, new ToolOptions()).Output,
         "json-to-yaml" => string.Join(Environment.NewLine, YamlLines(ParseJson(text), "")),
-        "yaml-to-json" => YamlToJson(text)?.ToJsonString(PrettyJson) ?? "null",
+        "yaml-to-json" => YamlToJson(text)?.ToJsonString(FeaturedNativeTools.Indented) ?? "null",
         "base64-encode" => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)),
         "base64-decode" => Encoding.UTF8.GetString(Convert.FromBase64String(text.Trim())),
         "url-encode" => Uri.EscapeDataString(text),
         "url-decode" => WebUtility.UrlDecode(text),
         "regex-replace" => Regex.Replace(text, option("pattern", "") is { Length: > 0 } pattern ? pattern : throw new ArgumentException("Enter a pattern option for the step."), option("replacement", "")),
         "redact-secrets" => Redact(ParseJson(text), option("keys", "password, secret, token, apiKey, authorization, credential")
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))?.ToJsonString(PrettyJson) ?? "null",
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))?.ToJsonString(FeaturedNativeTools.Indented) ?? "null",
         "trim" => text.Trim(),
         "normalize-lines" => text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n'),
         _ => throw new ArgumentException("Unknown operation " + type)
@@ -148,7 +145,7 @@ public static partial class ToolEngine
             else if (part.Groups[2].Success && node is JsonArray array && int.TryParse(part.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var at) && at < array.Count) node = array[at];
             else throw new ArgumentException($"Nothing in the JSON matches {path}.");
         }
-        return node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToJsonString(PrettyJson) ?? "null";
+        return node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToJsonString(FeaturedNativeTools.Indented) ?? "null";
     }
 
     static string JsonToCsv(JsonNode? root)
@@ -156,7 +153,7 @@ public static partial class ToolEngine
         if (root is not JsonArray rows || rows.Any(row => row is not JsonObject))
             throw new ArgumentException("Enter a JSON array of objects to convert to CSV.");
         var headers = rows.SelectMany(row => ((JsonObject)row!).Select(pair => pair.Key)).Distinct(StringComparer.Ordinal).ToList();
-        string Cell(JsonNode? node) => node is null ? "" : node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node.ToJsonString(FlatJson);
+        string Cell(JsonNode? node) => node is null ? "" : node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node.ToJsonString(FeaturedNativeTools.Compact);
         return string.Join(Environment.NewLine, rows.Select(row => string.Join(",", headers.Select(header => DataFormatNativeTools.CsvCell(Cell(((JsonObject)row!)[header])))))
             .Prepend(string.Join(",", headers.Select(DataFormatNativeTools.CsvCell))));
     }
@@ -167,11 +164,11 @@ public static partial class ToolEngine
     static IEnumerable<string> YamlLines(JsonNode? node, string pad)
     {
         static bool Nested(JsonNode? child) => child is JsonObject { Count: > 0 } or JsonArray { Count: > 0 };
-        static string Scalar(JsonNode? child) => child is null ? "null" : child is JsonObject ? "{}" : child is JsonArray ? "[]" : child.ToJsonString(FlatJson);
+        static string Scalar(JsonNode? child) => child is null ? "null" : child is JsonObject ? "{}" : child is JsonArray ? "[]" : child.ToJsonString(FeaturedNativeTools.Compact);
         if (node is JsonObject { Count: > 0 } obj)
             foreach (var (key, value) in obj)
             {
-                var label = Regex.IsMatch(key, "^[A-Za-z_][A-Za-z0-9_-]*$") ? key : JsonSerializer.Serialize(key, FlatJson);
+                var label = Regex.IsMatch(key, "^[A-Za-z_][A-Za-z0-9_-]*$") ? key : JsonSerializer.Serialize(key, FeaturedNativeTools.Compact);
                 if (!Nested(value)) { yield return pad + label + ": " + Scalar(value); continue; }
                 yield return pad + label + ":";
                 foreach (var line in YamlLines(value, pad + "  ")) yield return line;
