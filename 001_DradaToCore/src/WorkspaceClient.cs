@@ -26,7 +26,9 @@ public sealed class WorkspaceClient(ISessionVault vault) : IDisposable
 
     public async Task SignOutAsync()
     {
+        // The local session ends even when the service can't be reached or refuses.
         try { await SendAsync(HttpMethod.Post, SignOutRoute, null); }
+        catch (WorkspaceClientException) { }
         finally { await vault.ClearAsync(); }
     }
 

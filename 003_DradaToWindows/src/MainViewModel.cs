@@ -371,6 +371,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 }
                 _awaitingDialectSelection = false;
             }
+            // Code Workspace's "Use output" reads codework-output, a control the app skips because
+            // results show in ToolOutput, so the shown output is handed on under that id.
+            var controlValues = ToolControls.ToDictionary(control => control.Key, control => control.Value, StringComparer.Ordinal);
+            if (action?.Capability.Id == "codeworkspace-use-output") controlValues["codework-output"] = ToolOutput;
             var result = ToolEngine.Run(SelectedTool, ToolInput, SecondaryInput, new ToolOptions
             {
                 Mode = SelectedModeIndex,
@@ -384,7 +388,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 FlagE = UniquePasswordCharacters,
                 ActionId = action?.Capability.Id ?? "",
                 ActionLabel = action?.Label ?? SelectedTool.Title,
-                ControlValues = ToolControls.ToDictionary(control => control.Key, control => control.Value, StringComparer.Ordinal),
+                ControlValues = controlValues,
                 CheckedControls = ToolControls.Where(control => control.IsChecked).Select(control => control.Key).ToHashSet(StringComparer.Ordinal),
                 Files = ToolControls.Where(control => control.Files.Count > 0).ToDictionary(control => control.Key, control => control.Files.ToList(), StringComparer.Ordinal),
             });
@@ -395,6 +399,8 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // name controls, and the saved-recipe list is refreshed.
             if (SelectedTool.Slug == "datarecipe")
                 ApplyRecipeActionResult(action?.Capability.Id ?? "", result);
+            if (action?.Capability.Id == "codeworkspace-use-output")
+                ToolControls.FirstOrDefault(control => control.Key == "codework-source")?.SetValue(result.Output);
         }
         catch (Exception exception)
         {
@@ -695,7 +701,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (control is null) return;
         var dialog = new OpenFileDialog { CheckFileExists = true, Multiselect = control.Multiple, Title = control.Label };
         if (dialog.ShowDialog() != true) return;
-        var files = dialog.FileNames.Select(path => new NativeInputFile(Path.GetFileName(path), File.ReadAllBytes(path))).ToList();
+        LoadControlFiles(control, dialog.FileNames.Select(path => new NativeInputFile(Path.GetFileName(path), File.ReadAllBytes(path))).ToList());
+    }
+
+    private void LoadControlFiles(ToolControlViewModel control, List<NativeInputFile> files)
+    {
         // The 100 MB limit is checked only after every file has been read into memory, and it
         // applies to the combined size of all selected files.
         if (files.Sum(file => file.Data.Length) > 100L * 1024L * 1024L)
@@ -804,6 +814,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // The 50 MB check also happens after the whole file has been read. Note that this limit
         // differs from the 100 MB limit used for control files.
         if (bytes.Length > 50 * 1024 * 1024) { StatusMessage = "Files are limited to 50 MB in this version."; return; }
+        // Data Lab keeps the file and the SQL query apart, so the file goes to its file control.
+        if (SelectedTool?.Slug == "datalab" && ToolControls.FirstOrDefault(control => control.Key == "datalab-file") is { } dataFile)
+        {
+            LoadControlFiles(dataFile, [new NativeInputFile(Path.GetFileName(dialog.FileName), bytes)]);
+            return;
+        }
         // Strict UTF-8 decoding throws on invalid bytes, so binary files are shown as Base64
         // instead of text with replacement characters.
         try { ToolInput = new UTF8Encoding(false, true).GetString(bytes); }

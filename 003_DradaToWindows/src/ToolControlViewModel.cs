@@ -17,7 +17,7 @@ public sealed class ToolControlViewModel : ObservableObject
         // empty.
         _value = capability.Default ?? capability.Options?.FirstOrDefault()?.Value ?? "";
         // Only "true" is matched case-insensitively; "Yes" or "ON" leave the box unchecked.
-        _isChecked = _value.Equals("true", StringComparison.OrdinalIgnoreCase) || _value is "1" or "yes" or "on" or "checked";
+        _isChecked = IsTrue(_value);
         Options = new ObservableCollection<ToolSelectOptionCapability>(capability.Options ?? []);
         Files = [];
     }
@@ -40,7 +40,8 @@ public sealed class ToolControlViewModel : ObservableObject
     public string Value
     {
         get => _value;
-        set => Set(ref _value, value ?? "");
+        // A checkbox's box follows its value, so a reset shows what the engine will read.
+        set { if (Set(ref _value, value ?? "") && IsBoolean) Set(ref _isChecked, IsTrue(_value), nameof(IsChecked)); }
     }
 
     public bool IsChecked
@@ -81,6 +82,8 @@ public sealed class ToolControlViewModel : ObservableObject
         if (Options.Count > 0 && !Options.Any(option => (option.Value ?? option.Label) == Value))
             Value = Options[0].Value ?? Options[0].Label;
     }
+
+    private static bool IsTrue(string value) => value.Equals("true", StringComparison.OrdinalIgnoreCase) || value is "1" or "yes" or "on" or "checked";
 
     /// <summary>
     /// Drops the first dash segment: "text-user-name" becomes "User Name".

@@ -156,4 +156,21 @@ public sealed class WorkspaceClientTests(AccountServerFixture server) : IClassFi
         }
         finally { Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", server.Url); }
     }
+
+    [Fact]
+    public async Task SignOutWithoutTheServiceStillEndsTheLocalSession()
+    {
+        Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", $"http://127.0.0.1:{AccountServerFixture.FreePort()}/");
+        try
+        {
+            var vault = new MemorySessionVault();
+            await vault.SaveAsync("session=kept");
+            using var client = new WorkspaceClient(vault);
+
+            await client.SignOutAsync();
+
+            Assert.Equal("", await vault.LoadAsync());
+        }
+        finally { Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", server.Url); }
+    }
 }
