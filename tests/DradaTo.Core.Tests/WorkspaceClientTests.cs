@@ -143,34 +143,32 @@ public sealed class WorkspaceClientTests(AccountServerFixture server) : IClassFi
     }
 
     [Fact]
-    public async Task UnreachableServiceIsAWorkspaceClientException()
+    public Task UnreachableServiceIsAWorkspaceClientException() => WithNoServiceAsync(async () =>
     {
-        Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", $"http://127.0.0.1:{AccountServerFixture.FreePort()}/");
-        try
-        {
-            using var client = new WorkspaceClient(new MemorySessionVault());
+        using var client = new WorkspaceClient(new MemorySessionVault());
 
-            var error = await Assert.ThrowsAsync<WorkspaceClientException>(client.StatusAsync);
+        var error = await Assert.ThrowsAsync<WorkspaceClientException>(client.StatusAsync);
 
-            Assert.Equal("unreachable", error.Code);
-        }
-        finally { Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", server.Url); }
-    }
+        Assert.Equal("unreachable", error.Code);
+    });
 
     [Fact]
-    public async Task SignOutWithoutTheServiceStillEndsTheLocalSession()
+    public Task SignOutWithoutTheServiceStillEndsTheLocalSession() => WithNoServiceAsync(async () =>
+    {
+        var vault = new MemorySessionVault();
+        await vault.SaveAsync("session=kept");
+        using var client = new WorkspaceClient(vault);
+
+        await client.SignOutAsync();
+
+        Assert.Equal("", await vault.LoadAsync());
+    });
+
+    /// <summary>Runs the test with DRADATO_ACCOUNT_URL on a free port where nothing listens.</summary>
+    private async Task WithNoServiceAsync(Func<Task> test)
     {
         Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", $"http://127.0.0.1:{AccountServerFixture.FreePort()}/");
-        try
-        {
-            var vault = new MemorySessionVault();
-            await vault.SaveAsync("session=kept");
-            using var client = new WorkspaceClient(vault);
-
-            await client.SignOutAsync();
-
-            Assert.Equal("", await vault.LoadAsync());
-        }
+        try { await test(); }
         finally { Environment.SetEnvironmentVariable("DRADATO_ACCOUNT_URL", server.Url); }
     }
 }
