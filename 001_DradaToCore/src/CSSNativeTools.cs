@@ -74,8 +74,8 @@ public static class CSSNativeTools
         // the list but count once in the name set.
         var definitions = Regex.Matches(source, @"--([A-Za-z0-9_-]+)\s*:\s*([^;{}]+)").Select(m => (m.Groups[1].Value, m.Groups[2].Value.Trim())).ToArray();
         // Group 2 is empty when there is no fallback. A fallback containing its own var(...) is
-        // cut at the first ')'.
-        var uses = Regex.Matches(source, @"var\(\s*--([A-Za-z0-9_-]+)(?:\s*,\s*([^\)]+))?\)").Select(m => (m.Groups[1].Value, m.Groups[2].Value)).ToArray();
+        // cut at the first ')'; it is read in a lookahead, so the var(...) inside it is matched too.
+        var uses = Regex.Matches(source, @"var\(\s*--([A-Za-z0-9_-]+)(?=(?:\s*,\s*([^\)]+))?\))").Select(m => (m.Groups[1].Value, m.Groups[2].Value)).ToArray();
         var names = definitions.Select(x => x.Item1).ToHashSet(StringComparer.Ordinal);
         // Ordinal comparison, so --Brand and --brand are distinct names.
         var unresolved = uses.Select(x => x.Item1).Distinct().Where(x => !names.Contains(x)).Order().ToArray();
@@ -286,9 +286,9 @@ public static class CSSNativeTools
     static ToolResult Supports(ToolOptions o)
     {
         var first = $"({V(o,"cs-support-property-a","display")}: {V(o,"cs-support-value-a","grid")})"; var logic = V(o, "cs-support-logic", "none"); var second = $"({V(o,"cs-support-property-b","gap")}: {V(o,"cs-support-value-b","1rem")})";
-        // "not" applies only to the first test. With a compound condition it precedes the whole
-        // expression without extra parentheses.
-        var condition = (o.IsChecked("cs-support-negate", false) ? "not " : "") + first + (logic == "none" ? "" : $" {logic} {second}");
+        // "not" applies only to the first test. With a compound condition the negated test is
+        // wrapped in parentheses, as @supports does not mix "not" with and/or without them.
+        var condition = (o.IsChecked("cs-support-negate", false) ? logic == "none" ? "not " + first : $"(not {first})" : first) + (logic == "none" ? "" : $" {logic} {second}");
         // Continuation lines are indented so the rules nest inside the @supports block.
         var rules = V(o, "cs-support-rules", ".feature { display: grid; gap: 1rem; }").Replace("\n", "\n  ");
         return new ToolResult($"@supports {condition} {{\n  {rules}\n}}", "Generated an @supports " + (logic == "none" ? "condition" : "compound condition"));

@@ -32,9 +32,10 @@ public static class CalculatorNativeTools
         var rows     = new List<string> { "Expression: " + expression, "Decimal: " + Format(value) };
         if (baseMode != "decimal")
         {
-            // The range check keeps the later cast to long defined; a fractional result such as
-            // 2.5 is rejected rather than truncated.
-            if (Math.Round(value) != value || value < long.MinValue || value > long.MaxValue)
+            // The range check keeps the later cast to long defined (2^63 is excluded, as
+            // long.MaxValue rounds up to it as a double); a fractional result such as 2.5 is
+            // rejected rather than truncated.
+            if (Math.Round(value) != value || value < long.MinValue || value >= -(double)long.MinValue)
                 throw new ArgumentException("Binary, octal and hexadecimal output requires an integer result.");
             var integer  = (long)value;
             var negative = integer < 0;
@@ -93,12 +94,13 @@ public static class CalculatorNativeTools
             };
             if (addContribution)
             {
-                balance     += contribution;
-                contributed += contribution;
-                // The first period's deposits get no up-front credit because elapsedYears is still
-                // zero there.
-                if (interestType == "simple" && elapsedYears > 0)
-                    balance += contribution * annualRate * Math.Max(0, termYears - elapsedYears);
+                // Monthly deposits that fall in a longer period (annual compounding) are all made
+                // together, e.g. twelve at once for each annual period.
+                var deposit = contribution_frequency is "none" or "annual" ? contribution : contribution * Math.Max(1, 12 / periodsPerYear);
+                balance     += deposit;
+                contributed += deposit;
+                if (interestType == "simple")
+                    balance += deposit * annualRate * Math.Max(0, termYears - elapsedYears);
             }
             // One row per full year plus a final row for a partial last year, capped at termYears
             // so rounding up periods never labels past the term.
@@ -361,7 +363,7 @@ public static class CalculatorNativeTools
 
         static long Integer(double value)
         {
-            if (!double.IsFinite(value) || Math.Round(value) != value || value < long.MinValue || value > long.MaxValue)
+            if (!double.IsFinite(value) || Math.Round(value) != value || value < long.MinValue || value >= -(double)long.MinValue)
                 throw new ArgumentException("Bitwise operations require 64-bit integer operands.");
             return (long)value;
         }

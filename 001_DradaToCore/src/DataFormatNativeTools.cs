@@ -50,7 +50,9 @@ public static class DataFormatNativeTools
             // Runs of blank lines are collapsed into one.
             var line=lines[index].Trim(); if(line.Length==0){ if(normalized.LastOrDefault()!="") normalized.Add(""); continue; }
             if(line.StartsWith('#')) { normalized.Add(line); continue; }
-            if(line.StartsWith('[')) { if(!line.EndsWith(']')||line.Length<3) throw new ArgumentException($"Invalid TOML table header on line {index+1}."); table=line.Trim('[',']',' '); if(table.Length==0) throw new ArgumentException($"Empty TOML table name on line {index+1}."); normalized.Add("["+table+"]"); continue; }
+            if(line.StartsWith('[')) { if(!line.EndsWith(']')||line.Length<3) throw new ArgumentException($"Invalid TOML table header on line {index+1}."); table=line.Trim('[',']',' '); if(table.Length==0) throw new ArgumentException($"Empty TOML table name on line {index+1}."); var array=line.StartsWith("[[",StringComparison.Ordinal);
+                // Each [[name]] header starts a new element of an array of tables, whose keys start afresh.
+                if(array) keys.RemoveWhere(k=>k.StartsWith(table+".",StringComparison.Ordinal)); normalized.Add(array?"[["+table+"]]":"["+table+"]"); continue; }
             var eq=UnquotedIndex(line,'='); if(eq<0) throw new ArgumentException($"Expected key = value on line {index+1}.");
             var key=line[..eq].Trim(); var value=line[(eq+1)..].Trim(); if(key.Length==0||value.Length==0) throw new ArgumentException($"Invalid TOML assignment on line {index+1}.");
             // Keys are qualified by the current table name, so the same key in two different
@@ -64,14 +66,16 @@ public static class DataFormatNativeTools
     #endregion
     #region YAML
     static ToolResult ValidateYaml(string input) {
-        var text=Require(input); var lines=text.Replace("\r","").Split('\n'); var stack=new List<(int,HashSet<string>)>{(-1,new HashSet<string>(StringComparer.Ordinal))}; var problems=new List<string>(); int nodes=0;
+        var text=Require(input); var lines=text.Replace("\r","").Split('\n'); var stack=new List<(int,HashSet<string>)>{(-1,new HashSet<string>(StringComparer.Ordinal))}; var problems=new List<string>(); int nodes=0; int block=-1;
         // Every non-blank line counts as a node. Lines with tabs are reported and then skipped
-        // without further checks. An odd indent is reported but the line is still processed.
-        for(int lineIndex=0;lineIndex<lines.Length;lineIndex++){ var raw=lines[lineIndex]; if(raw.Contains('\t')){problems.Add($"Line {lineIndex+1}: tabs are not valid YAML indentation.");continue;} var line=StripComment(raw); var trim=line.Trim(); if(trim.Length==0||trim=="---"||trim=="...") continue; var indent=line.TakeWhile(c=>c==' ').Count(); if(indent%2!=0) problems.Add($"Line {lineIndex+1}: indentation is not a multiple of two."); var colon=UnquotedIndex(trim,':'); if(!trim.StartsWith('-')&&colon<0) { problems.Add($"Line {lineIndex+1}: expected a mapping key or sequence item."); continue;}
+        // without further checks. An odd indent is reported but the line is still processed. The
+        // blank or more indented lines under a literal (|) or folded (>) block scalar are its text.
+        for(int lineIndex=0;lineIndex<lines.Length;lineIndex++){ var raw=lines[lineIndex]; if(block>=0){ if(raw.Trim().Length==0||raw.TakeWhile(c=>c==' ').Count()>block) continue; block=-1; } if(raw.Contains('\t')){problems.Add($"Line {lineIndex+1}: tabs are not valid YAML indentation.");continue;} var line=StripComment(raw); var trim=line.Trim(); if(trim.Length==0||trim=="---"||trim=="...") continue; var indent=line.TakeWhile(c=>c==' ').Count(); if(indent%2!=0) problems.Add($"Line {lineIndex+1}: indentation is not a multiple of two."); var colon=UnquotedIndex(trim,':'); if(!trim.StartsWith('-')&&colon<0) { problems.Add($"Line {lineIndex+1}: expected a mapping key or sequence item."); continue;}
             while(stack.Count>1&&indent<stack[^1].Item1) stack.RemoveAt(stack.Count-1);
             // A new key set starts only when the indent differs from the top of the stack. Sibling
             // keys at the same indent therefore share one set, which is how duplicates get caught.
-            if(colon>=0 && !trim.StartsWith('-')) { var key=trim[..colon].Trim(); if(stack[^1].Item1!=indent) stack.Add((indent,new HashSet<string>(StringComparer.Ordinal))); if(!stack[^1].Item2.Add(key)) problems.Add($"Line {lineIndex+1}: duplicate key '{key}'."); if(!Balanced(trim[(colon+1)..])) problems.Add($"Line {lineIndex+1}: unterminated quoted or flow value."); }
+            if(colon>=0 && !trim.StartsWith('-')) { var key=trim[..colon].Trim(); if(stack[^1].Item1!=indent) stack.Add((indent,new HashSet<string>(StringComparer.Ordinal))); if(!stack[^1].Item2.Add(key)) problems.Add($"Line {lineIndex+1}: duplicate key '{key}'."); var value=trim[(colon+1)..].TrimStart(); if(value.Length>0&&"\"'[{".Contains(value[0])&&!Balanced(value)) problems.Add($"Line {lineIndex+1}: unterminated quoted or flow value."); }
+            if(Regex.IsMatch(trim,@"(?:^-|:)\s*[|>][-+0-9]*$")) block=indent;
             nodes++; }
         return problems.Count==0? new($"YAML is structurally valid.{Environment.NewLine}Nodes: {nodes}",$"Valid YAML · {nodes} node(s)") : new(string.Join(Environment.NewLine,problems),$"YAML validation found {problems.Count} issue(s)");
     }
@@ -91,13 +95,15 @@ public static class DataFormatNativeTools
         // text. For example "42" gives xs:integer.
         if(children.Count==0&&attrs.Count==0) return $"{pad}<xs:element name=\"{Xml(safe)}\" type=\"{InferXsd(element.Value)}\"/>"; var lines=new List<string>{pad+"<xs:element name=\""+Xml(safe)+"\">",pad+"  <xs:complexType>"};
         // Sibling elements are grouped by local name, and only the first one is used as the
-        // template. A repeated name is marked minOccurs 0 and maxOccurs unbounded. The replace
-        // only hits "/>", so it changes nothing when the first element is complex.
-        if(children.Count>0){lines.Add(pad+"    <xs:sequence>"); foreach(var g in children.GroupBy(x=>x.Name.LocalName)) { var x=XsdElement(g.First(),definitions,level+3); if(g.Count()>1)x=x.Replace("/>"," minOccurs=\"0\" maxOccurs=\"unbounded\"/>",StringComparison.Ordinal); lines.Add(x);} lines.Add(pad+"    </xs:sequence>"); }
-        foreach(var attr in attrs) lines.Add($"{pad}    <xs:attribute name=\"{Xml(SafeXmlName(attr.Name.LocalName))}\" type=\"{InferXsd(attr.Value)}\" use=\"optional\"/>"); lines.Add(pad+"  </xs:complexType>"); lines.Add(pad+"</xs:element>"); return string.Join(Environment.NewLine,lines); }
+        // template. A repeated name is marked minOccurs 0 and maxOccurs unbounded on its own
+        // xs:element tag, which ends at the first ">" (or "/>" when the element is simple).
+        if(children.Count>0){lines.Add(pad+"    <xs:sequence>"); foreach(var g in children.GroupBy(x=>x.Name.LocalName)) { var x=XsdElement(g.First(),definitions,level+3); if(g.Count()>1){var end=x.IndexOf('>',StringComparison.Ordinal); x=x.Insert(x[end-1]=='/'?end-1:end," minOccurs=\"0\" maxOccurs=\"unbounded\"");} lines.Add(x);} lines.Add(pad+"    </xs:sequence>"); }
+        // An element with attributes and no child elements keeps its text through simpleContent.
+        var simple=children.Count==0; if(simple){lines.Add(pad+"    <xs:simpleContent>"); lines.Add($"{pad}      <xs:extension base=\"{InferXsd(element.Value)}\">");}
+        foreach(var attr in attrs) lines.Add($"{pad}{(simple?"        ":"    ")}<xs:attribute name=\"{Xml(SafeXmlName(attr.Name.LocalName))}\" type=\"{InferXsd(attr.Value)}\" use=\"optional\"/>"); if(simple){lines.Add(pad+"      </xs:extension>"); lines.Add(pad+"    </xs:simpleContent>");} lines.Add(pad+"  </xs:complexType>"); lines.Add(pad+"</xs:element>"); return string.Join(Environment.NewLine,lines); }
     #endregion
     #region INI
-    static ToolResult ConvertIni(string input,string direction){ var source=Require(input); if(direction=="json-ini") using(var doc=JsonDocument.Parse(source)) { if(doc.RootElement.ValueKind!=JsonValueKind.Object) throw new ArgumentException("JSON root must be an object."); return new(DictionaryToIni(JsonObject(doc.RootElement)),"Converted JSON to INI"); } if(direction=="yaml-ini")return new(SimpleYamlToIni(source),"Converted YAML mapping to INI"); var data=ParseIni(source); if(direction=="ini-yaml") return new(YamlObject(data,0),"Converted INI to YAML"); if(direction=="ini-toml") return new(DictionaryToIni(data),"Converted INI to TOML-compatible tables"); return new(JsonSerializer.Serialize(data,new JsonSerializerOptions{WriteIndented=true}),"Converted INI to JSON"); }
+    static ToolResult ConvertIni(string input,string direction){ var source=Require(input); if(direction=="json-ini") using(var doc=JsonDocument.Parse(source)) { if(doc.RootElement.ValueKind!=JsonValueKind.Object) throw new ArgumentException("JSON root must be an object."); return new(DictionaryToIni(JsonObject(doc.RootElement)),"Converted JSON to INI"); } if(direction=="yaml-ini")return new(SimpleYamlToIni(source),"Converted YAML mapping to INI"); var data=ParseIni(source); if(direction=="ini-yaml") return new(YamlObject(data,0),"Converted INI to YAML"); if(direction=="ini-toml") return new(DictionaryToIni(data,true),"Converted INI to TOML-compatible tables"); return new(JsonSerializer.Serialize(data,new JsonSerializerOptions{WriteIndented=true}),"Converted INI to JSON"); }
     /// <summary>
     /// Keys before the first section go at the root. A key that repeats inside a section throws,
     /// but a key that repeats at the root is overwritten without error. A section whose name
@@ -198,7 +204,7 @@ public static class DataFormatNativeTools
     /// Blank headers become column_N, where N is the 1-based column position. Repeats get a suffix,
     /// so "id,id,id" becomes id, id_2, id_3.
     /// </summary>
-    static List<string> UniqueHeaders(List<string> row){ var used=new Dictionary<string,int>(StringComparer.Ordinal); return row.Select((value,index)=>{var name=value.Trim(); if(name.Length==0)name=$"column_{index+1}"; var count=used.GetValueOrDefault(name); used[name]=count+1; return count==0?name:$"{name}_{count+1}";}).ToList(); }
+    static List<string> UniqueHeaders(List<string> row){ var used=new HashSet<string>(StringComparer.Ordinal); return row.Select((value,index)=>{var name=value.Trim(); if(name.Length==0)name=$"column_{index+1}"; var unique=name; for(var count=2;!used.Add(unique);count++) unique=$"{name}_{count}"; return unique;}).ToList(); }
     /// <summary>
     /// Returns the first target character that sits outside quotes, or -1. A backslash skips the
     /// next character even outside quotes. Single and double quotes nest only by closing on the
@@ -242,17 +248,22 @@ public static class DataFormatNativeTools
     static string SqlId(string value)=>"`"+value.Replace("`","``",StringComparison.Ordinal)+"`";
     /// <summary>
     /// Numeric text is left unquoted. The text null or nil, in any letter case, becomes NULL.
-    /// Everything else becomes a single-quoted string with each ' doubled.
+    /// Everything else becomes a single-quoted string with each backslash and each ' doubled, as
+    /// the backtick-quoting (MySQL) dialect reads a backslash as an escape.
     /// </summary>
-    static string SqlLiteral(string value)=>double.TryParse(value,NumberStyles.Float,CultureInfo.InvariantCulture,out _)?value:value.Equals("null",StringComparison.OrdinalIgnoreCase)||value.Equals("nil",StringComparison.OrdinalIgnoreCase)?"NULL":"'"+value.Replace("'","''",StringComparison.Ordinal)+"'";
+    static string SqlLiteral(string value)=>double.TryParse(value,NumberStyles.Float,CultureInfo.InvariantCulture,out _)?value:value.Equals("null",StringComparison.OrdinalIgnoreCase)||value.Equals("nil",StringComparison.OrdinalIgnoreCase)?"NULL":"'"+value.Replace("\\","\\\\",StringComparison.Ordinal).Replace("'","''",StringComparison.Ordinal)+"'";
     /// <summary>
     /// Numbers and true, false or null in any case stay bare, so they round-trip as YAML scalars.
     /// Everything else is double-quoted, with backslashes and quotes escaped.
     /// </summary>
     static string YamlScalar(string value)=>double.TryParse(value,NumberStyles.Float,CultureInfo.InvariantCulture,out _)||new[]{"true","false","null"}.Contains(value,StringComparer.OrdinalIgnoreCase)?value:"\""+value.Replace("\\","\\\\",StringComparison.Ordinal).Replace("\"","\\\"",StringComparison.Ordinal)+"\"";
     static string YamlObject(Dictionary<string,object?> value,int indent)=>string.Join(Environment.NewLine,value.OrderBy(x=>x.Key,StringComparer.Ordinal).Select(pair=>pair.Value is Dictionary<string,object?> child?$"{new string(' ',indent*2)}{pair.Key}:{Environment.NewLine}{YamlObject(child,indent+1)}":new string(' ',indent*2)+pair.Key+": "+YamlScalar(Convert.ToString(pair.Value,CultureInfo.InvariantCulture)??"")));
-    static string DictionaryToIni(Dictionary<string,object?> value){var root=value.Where(x=>x.Value is not Dictionary<string,object?>).OrderBy(x=>x.Key).Select(x=>x.Key+"="+IniScalar(x.Value));var sections=value.Where(x=>x.Value is Dictionary<string,object?>).OrderBy(x=>x.Key).Select(x=>"["+x.Key+"]"+Environment.NewLine+string.Join(Environment.NewLine,((Dictionary<string,object?>)x.Value!).OrderBy(y=>y.Key).Select(y=>y.Key+"="+IniScalar(y.Value))));return string.Join(Environment.NewLine+Environment.NewLine,root.Concat(sections));}
-    static string IniScalar(object? value)=>value is bool b?(b?"true":"false"):Convert.ToString(value,CultureInfo.InvariantCulture)??"";
+    static string DictionaryToIni(Dictionary<string,object?> value,bool toml=false){var root=value.Where(x=>x.Value is not Dictionary<string,object?>).OrderBy(x=>x.Key).Select(x=>x.Key+"="+IniScalar(x.Value,toml));var sections=value.Where(x=>x.Value is Dictionary<string,object?>).OrderBy(x=>x.Key).Select(x=>"["+x.Key+"]"+Environment.NewLine+string.Join(Environment.NewLine,((Dictionary<string,object?>)x.Value!).OrderBy(y=>y.Key).Select(y=>y.Key+"="+IniScalar(y.Value,toml))));return string.Join(Environment.NewLine+Environment.NewLine,root.Concat(sections));}
+    /// <summary>
+    /// Arrays and nested objects are written as JSON text. For TOML, text values become basic
+    /// strings, with backslashes and quotes escaped.
+    /// </summary>
+    static string IniScalar(object? value,bool toml)=>value is bool b?(b?"true":"false"):value is string text&&toml?"\""+text.Replace("\\","\\\\",StringComparison.Ordinal).Replace("\"","\\\"",StringComparison.Ordinal)+"\"":value is List<object?> or Dictionary<string,object?>?JsonSerializer.Serialize(value):Convert.ToString(value,CultureInfo.InvariantCulture)??"";
     /// <summary>
     /// A key with an empty value starts a section. Nested keys and top-level keys after it are both
     /// written under that section, since the indent is not used to leave it.

@@ -18,31 +18,31 @@ internal static class DataRecipeStore
         "DradaTo",
         "data-recipes.json");
 
-    internal static IReadOnlyList<SavedDataRecipe> All()
+    internal static IReadOnlyList<SavedDataRecipe> All(bool forWrite = false)
     {
         try
         {
             if (!File.Exists(StoragePath)) return [];
-            // A corrupt or unreadable file reads as empty, so the next Save rewrites it with only
-            // the new recipe.
+            // A corrupt or unreadable file lists as empty, but a read before a write throws, so
+            // Save and Delete never rewrite the file without the recipes it holds.
             return (JsonSerializer.Deserialize<List<SavedDataRecipe>>(File.ReadAllText(StoragePath)) ?? [])
                 .OrderByDescending(item => item.UpdatedAt)
                 .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
         }
-        catch (JsonException) { return []; }
-        catch (IOException) { return []; }
+        catch (JsonException) when (!forWrite) { return []; }
+        catch (IOException) when (!forWrite) { return []; }
     }
 
     internal static SavedDataRecipe Save(string name, string payload, string? replace)
     {
         var cleaned = name.Trim();
         if (cleaned.Length == 0) throw new ArgumentException("Enter a recipe name before saving.");
-        var recipes = All().ToList();
+        var recipes = All(forWrite: true).ToList();
         // An existing id is kept in this order: the replace id, then a case-insensitive name
         // match, then a new id, so renaming keeps identity and saving a duplicate name overwrites.
         var id = recipes.FirstOrDefault(item => item.Id == replace)?.Id
-            ?? recipes.FirstOrDefault(item => item.Name.Equals(cleaned, StringComparison.OrdinalIgnoreCase))?.Id
+            ?? recipes.FirstOrDefault(item => item.Name.Equals(cleaned[..Math.Min(cleaned.Length, 80)], StringComparison.OrdinalIgnoreCase))?.Id
             ?? "recipe-" + Guid.NewGuid().ToString("N");
         // Names longer than 80 characters are cut to 80; UpdatedAt is Unix seconds, so saves in
         // the same second tie and fall back to name order.
@@ -64,7 +64,7 @@ internal static class DataRecipeStore
     internal static SavedDataRecipe Delete(string identifier)
     {
         var deleted = Load(identifier);
-        Write(All().Where(item => item.Id != deleted.Id).ToList());
+        Write(All(forWrite: true).Where(item => item.Id != deleted.Id).ToList());
         return deleted;
     }
 

@@ -143,7 +143,9 @@ public static class DeveloperWorkflowNativeTools
                     if (local is not null && reference.Success)
                         relations.Add((Unquote(local), Unquote(reference.Groups[1].Value.Split('.').Last()), Unquote(reference.Groups[2].Value)));
                 }
-                else if (!upper.StartsWith("CONSTRAINT", StringComparison.Ordinal) && !upper.StartsWith("UNIQUE", StringComparison.Ordinal) && !upper.StartsWith("CHECK", StringComparison.Ordinal) && !upper.StartsWith("KEY ", StringComparison.Ordinal) && !upper.StartsWith("INDEX", StringComparison.Ordinal))
+                // Table-level clauses start with a whole keyword, so a column such as checksum or
+                // indexed_at is still read as a column.
+                else if (!Regex.IsMatch(upper, @"^(?:CONSTRAINT|UNIQUE|CHECK|KEY|INDEX)\b"))
                 {
                     var columnMatch = Regex.Match(definition, @"^\s*([`""\[]?[A-Za-z_][\w$-]*[`""\]]?)\s+(.+)$", RegexOptions.Singleline);
                     if (!columnMatch.Success) continue;
@@ -222,11 +224,11 @@ public static class DeveloperWorkflowNativeTools
     private static string NormalizedType(string raw)
     {
         var lower = raw.ToLowerInvariant();
-        // Order matters: "bigint" is checked before the \bint test, which would also match it, and
-        // "datetime" must come after "int" is ruled out; "point" and "interval" do not hit \bint
-        // because the match must start at a word boundary.
+        // Order matters: "bigint" is checked before the int test, which would also match it, and
+        // "datetime" must come after "int" is ruled out. The int test takes int, integer, int4,
+        // smallint, tinyint and mediumint as whole words, so "point" and "interval" do not hit it.
         if (lower.Contains("bigint", StringComparison.Ordinal)) return "bigint";
-        if (Regex.IsMatch(lower, @"\bint")) return "int";
+        if (Regex.IsMatch(lower, @"\b(?:small|tiny|medium)?int(?:eger|\d+)?\b")) return "int";
         if (lower.Contains("bool", StringComparison.Ordinal)) return "boolean";
         if (lower.Contains("decimal", StringComparison.Ordinal) || lower.Contains("numeric", StringComparison.Ordinal)) return "decimal";
         if (lower.Contains("float", StringComparison.Ordinal) || lower.Contains("double", StringComparison.Ordinal)) return "float";
@@ -346,12 +348,15 @@ public static class DeveloperWorkflowNativeTools
         var groups = new Dictionary<string, List<string>>(StringComparer.Ordinal) { ["Added"] = [], ["Fixed"] = [], ["Changed"] = [], ["Security"] = [], ["Other"] = [] };
         // Every non-empty line is a candidate subject; an optional 7–40 hex hash prefix is
         // dropped, and the conventional type, scope and "!" are optional.
+        var hunk = false;
         var commitPattern = new Regex(@"^(?:[a-f0-9]{7,40}\s+)?(?:(feat|fix|docs|refactor|perf|test|build|ci|chore|security)(?:\([^)]+\))?(!)?\s*:\s*)?([^\n]+)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         foreach (Match match in commitPattern.Matches(diff))
         {
-            // Diff headers, hunk lines, added and removed lines and git log metadata are skipped,
-            // so only message-like lines remain.
-            var subject = match.Groups[3].Value.Trim(); if (subject.Length == 0 || subject.StartsWith("diff --git", StringComparison.Ordinal) || subject.StartsWith("index ", StringComparison.Ordinal) || subject.StartsWith("+++", StringComparison.Ordinal) || subject.StartsWith("---", StringComparison.Ordinal) || subject.StartsWith("@@", StringComparison.Ordinal) || subject.StartsWith("+", StringComparison.Ordinal) || subject.StartsWith("-", StringComparison.Ordinal) || subject.StartsWith("Author:", StringComparison.Ordinal) || subject.StartsWith("Date:", StringComparison.Ordinal) || subject.StartsWith("commit ", StringComparison.Ordinal)) continue;
+            // Diff headers (file modes included), hunk lines, added, removed and unchanged context
+            // lines and git log metadata are skipped, so only message-like lines remain. A hunk
+            // runs from its @@ line to the next diff or commit header.
+            if (match.Value.StartsWith("@@", StringComparison.Ordinal)) hunk = true; else if (match.Value.StartsWith("diff --git", StringComparison.Ordinal) || match.Value.StartsWith("commit ", StringComparison.Ordinal)) hunk = false;
+            var subject = match.Groups[3].Value.Trim(); if (subject.Length == 0 || (hunk && match.Value.StartsWith(' ')) || Regex.IsMatch(subject, "^(?:(?:new|deleted) file mode|old mode|new mode) ") || subject.StartsWith("diff --git", StringComparison.Ordinal) || subject.StartsWith("index ", StringComparison.Ordinal) || subject.StartsWith("+++", StringComparison.Ordinal) || subject.StartsWith("---", StringComparison.Ordinal) || subject.StartsWith("@@", StringComparison.Ordinal) || subject.StartsWith("+", StringComparison.Ordinal) || subject.StartsWith("-", StringComparison.Ordinal) || subject.StartsWith("Author:", StringComparison.Ordinal) || subject.StartsWith("Date:", StringComparison.Ordinal) || subject.StartsWith("commit ", StringComparison.Ordinal)) continue;
             // Lines without a recognised type go to Other; the type is matched without regard to
             // case.
             var kind = match.Groups[1].Value.ToLowerInvariant(); var bucket = kind switch { "feat" => "Added", "fix" => "Fixed", "security" => "Security", "perf" or "docs" or "test" or "refactor" or "build" or "chore" or "ci" => "Changed", _ => "Other" };

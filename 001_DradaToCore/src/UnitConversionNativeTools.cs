@@ -53,7 +53,8 @@ public static partial class UnitConversionNativeTools
         // An explicit converter-unit option beats the typed suffix, and with neither the first
         // listed unit is used.
         var requested = options.Value("converter-unit", string.IsNullOrWhiteSpace(match.Groups[2].Value) ? units[0].Id : match.Groups[2].Value.Trim());
-        var source = units.FirstOrDefault(unit => Matches(unit, requested))
+        // A symbol typed in its exact case wins, so mW is the milliwatt and not the megawatt id mw.
+        var source = units.FirstOrDefault(unit => unit.Symbol == requested) ?? units.FirstOrDefault(unit => Matches(unit, requested))
             ?? throw new ArgumentException("Choose a supported source unit.");
         var converted = new List<(NativeUnitDefinition Unit, double Value)>();
         if (slug == "calctemperature")

@@ -59,6 +59,14 @@ public class CatalogAndNativeToolTests
     [InlineData("calclength", "2 km", "", "Foot [ft]\t6561.67979003")]
     // 0 K is exactly absolute zero and is accepted.
     [InlineData("calctemperature", "0 k", "", "Celsius [°C]\t-273.15\nFahrenheit [°F]\t-459.67")]
+    // A symbol in its exact case wins over another unit's id: mW is the milliwatt, not mw (megawatt).
+    [InlineData("calcpower", "1 mW", "", "Watt [W]\t0.001\n")]
+    // Simple interest credits every deposit, the first period's too: 100 a month at 12% for a year.
+    [InlineData("nianlvli", "", "interest-principal=0;interest-rate=12;interest-term=1;interest-contribution=100;interest-type=simple", "Interest earned: 78.00")]
+    // Monthly deposits under annual compounding are all made, twelve each year.
+    [InlineData("nianlvli", "", "interest-principal=0;interest-rate=0;interest-term=2;interest-contribution=100;interest-compounding=annual", "Total contributed: 2400.00")]
+    // A negated test inside a compound condition is parenthesised.
+    [InlineData("supports", "", "cs-support-negate=true;cs-support-logic=or", "@supports (not (display: grid)) or (gap: 1rem) {")]
     public void ToolsComputeThroughTheEngine(string slug, string input, string controls, string expected) =>
         Assert.Contains(expected, Run(slug, input, controls));
 

@@ -101,6 +101,11 @@ public sealed class DataLabAndRecipeTests
             Assert.Equal("Deleted the recipe \"Scrub\".", Run("datarecipe", "", Recipe("recipe-delete", "", saved: record.Id)).Output);
             Assert.Empty(DataRecipeStore.All());
             Assert.Throws<ArgumentException>(() => Run("datarecipe", "", Recipe("recipe-load", "", saved: record.Id)));
+
+            // A file that can't be read is left as it is: saving fails instead of replacing it.
+            File.WriteAllText(store, "[{\"Id\":");
+            Assert.ThrowsAny<Exception>(() => Run("datarecipe", "", Recipe("recipe-save", steps, name: "Other")));
+            Assert.Equal("[{\"Id\":", File.ReadAllText(store));
         }
         finally
         {

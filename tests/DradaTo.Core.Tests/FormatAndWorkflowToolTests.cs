@@ -25,9 +25,10 @@ public class FormatAndWorkflowToolTests
     [Fact]
     public void CsvConverterWritesSqlInsertsIntoTheDefaultTable()
     {
-        var result = Run("csvconverter", "name,score\n\"O'Brien, Ann\",7", values: ("csv-target", "sql"));
-        Assert.Equal("INSERT INTO `records` (`name`, `score`) VALUES ('O''Brien, Ann', 7);", result.Output);
-        Assert.Equal("Converted 1 row(s) and 2 column(s) to SQL", result.Summary);
+        var result = Run("csvconverter", "name,score\n\"O'Brien, Ann\",7\nC:\\,8", values: ("csv-target", "sql"));
+        // The backtick (MySQL) dialect reads a backslash as an escape, so it is doubled.
+        Assert.Equal("INSERT INTO `records` (`name`, `score`) VALUES ('O''Brien, Ann', 7);\nINSERT INTO `records` (`name`, `score`) VALUES ('C:\\\\', 8);", Lines(result.Output));
+        Assert.Equal("Converted 2 row(s) and 2 column(s) to SQL", result.Summary);
     }
 
     // The two directions are told apart by the action label; tag names must match whole, so
@@ -41,6 +42,44 @@ public class FormatAndWorkflowToolTests
     {
         var slug = action[..action.IndexOf('-')];
         Assert.Equal(expected, Lines(Run(slug, input, action: action).Output));
+    }
+
+    // Repeated complex elements are unbounded, and an element with attributes keeps its text.
+    [Fact]
+    public void XmlToXsdGivesASchemaThatTheSourceXmlMeets()
+    {
+        var xml = "<shop><item id=\"1\"><name>a</name></item><item id=\"2\"><name>b</name></item><price currency=\"USD\">12.5</price></shop>";
+        var schemas = new System.Xml.Schema.XmlSchemaSet();
+        schemas.Add("", System.Xml.XmlReader.Create(new StringReader(Run("xml2xsd", xml).Output)));
+        System.Xml.Schema.Extensions.Validate(System.Xml.Linq.XDocument.Parse(xml), schemas, (_, error) => Assert.Fail(error.Message));
+    }
+
+    // Valid input that the line-based checks once rejected: an array of tables, an apostrophe in
+    // a plain value and a literal block scalar.
+    [Theory]
+    [InlineData("toml", "[[items]]\nname = \"a\"\n[[items]]\nname = \"b\"", "Valid TOML · 2 key(s)")]
+    [InlineData("yamlvalidator", "note: it's fine\nbody: |\n  line one\n   line two: x\nafter: 1", "Valid YAML · 3 node(s)")]
+    public void ValidatorsAcceptValidInput(string slug, string input, string summary) =>
+        Assert.Equal(summary, Run(slug, input).Summary);
+
+    [Theory]
+    [InlineData("json-ini", "{\"app\":{\"tags\":[\"a\",\"b\"]}}", "[app]\ntags=[\"a\",\"b\"]")]
+    [InlineData("ini-toml", "name = app\n[server]\nhost = \"local host\"\nport = 80", "name=\"app\"\n\n[server]\nhost=\"local host\"\nport=80")]
+    public void IniConverterWritesValuesInTheTargetFormat(string direction, string input, string expected) =>
+        Assert.Equal(expected, Lines(Run("iniconverter", input, values: ("ini-direction", direction)).Output));
+
+    [Fact]
+    public void SchemaDiagramKeepsColumnsNamedLikeClausesAndTypesSmallIntegers()
+    {
+        var result = Run("schemaviz", "CREATE TABLE files (id int PRIMARY KEY, checksum varchar(64), indexed_at timestamp, rank smallint, span interval, UNIQUE (checksum));");
+        Assert.Equal("erDiagram\n  files {\n    int id PK\n    string checksum\n    datetime indexed_at\n    int rank\n    string span\n  }", Lines(result.Output));
+    }
+
+    [Fact]
+    public void ReleaseNotesSkipContextLinesAndModeHeadersOfADiff()
+    {
+        var result = Run("gitrelease", "diff --git a/x.js b/x.js\nold mode 100644\nnew mode 100755\n--- a/x.js\n+++ b/x.js\n@@ -1,2 +1,2 @@\n keep();\n-old();\n+fresh();");
+        Assert.Equal("# Release Notes\n\n## Files Changed\n- `x.js`", Lines(result.Output));
     }
 
     [Fact]
