@@ -12,9 +12,10 @@ fi
 gcc -shared -fPIC -O2 -o stubs/ole32/libole32.so stubs/ole32/ole32.c
 
 dotnet build DradaTo.slnx
-# The installer tests install into a temporary HOME; dotnet and NuGet keep the real one.
+# The installer tests install into a temporary HOME; dotnet and NuGet keep the real one. Xvfb gives
+# the installer window's test a display.
 export DOTNET_CLI_HOME="${DOTNET_CLI_HOME:-$HOME}" NUGET_PACKAGES="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
 test_home=$(mktemp -d)
 trap 'rm -rf "$test_home"' EXIT
 HOME="$test_home" XDG_DATA_HOME="$test_home/.local/share" LD_LIBRARY_PATH="$PWD/stubs/ole32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
-  dotnet test DradaTo.slnx --no-build
+  xvfb-run -a dotnet test DradaTo.slnx --no-build

@@ -12,6 +12,7 @@ namespace DradaTo.Installer.Tests;
 public class InstallServiceTests
 {
     private static readonly string Payload = Path.Combine(AppContext.BaseDirectory, "payload.zip");
+    private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\DradaTo";
 
     private static void WritePayload(params (string Name, string Text)[] entries)
     {
@@ -37,7 +38,7 @@ public class InstallServiceTests
         Assert.True(File.Exists(Path.Combine(path, "DradaToUninstall.exe")));
         Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "DradaTo.lnk")));
         Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "DradaTo.lnk")));
-        using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\DradaTo");
+        using var key = Registry.CurrentUser.OpenSubKey(UninstallKey);
         Assert.Equal(path, key?.GetValue("InstallLocation"));
     }
 
@@ -56,6 +57,41 @@ public class InstallServiceTests
 
         Assert.Equal(message, error.Message);
         Assert.Equal(before, Snapshot(path));
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task QuietUninstallCommandRemovesEverythingWithoutAsking()
+    {
+        WritePayload(("DradaTo.exe", "app"));
+        await InstallService.InstallAsync(true, _ => { });
+        using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
+            Assert.EndsWith("--uninstall --quiet", (string?)key?.GetValue("QuietUninstallString"));
+
+        // As the worker that the quiet command starts runs it, with no display to answer a dialog.
+        InstallService.UninstallWorker(InstallService.InstallPath, quiet: true);
+
+        Assert.False(Directory.Exists(InstallService.InstallPath));
+        Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "DradaTo.lnk")));
+        using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey)) Assert.Null(key);
+    }
+
+    // Needs a display: run-tests.sh runs the tests under xvfb-run.
+    [Fact]
+    public void InstallWindowStaysOpenUntilTheInstallEnds()
+    {
+        WritePayload(("DradaTo.exe", "app"));
+        using var form = new InstallerForm();
+        form.Show();
+        var install = (System.Windows.Forms.Button)form.AcceptButton;
+        install.PerformClick();
+
+        form.Close();
+        Assert.False(form.IsDisposed);
+        for (var wait = 0; wait < 1000 && !install.Enabled; wait++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+        Assert.Equal("Finish", install.Text);
+        Assert.True(File.Exists(Path.Combine(InstallService.InstallPath, "DradaToUninstall.exe")));
+        form.Close();
+        Assert.True(form.IsDisposed);
     }
 
     private static string Snapshot(string path) => string.Join("\n",

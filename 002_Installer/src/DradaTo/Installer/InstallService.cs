@@ -78,28 +78,33 @@ internal static class InstallService
     /// The uninstaller cannot delete the folder it runs from. It runs a copy from the temp folder
     /// instead, and nothing here deletes that copy.
     /// </summary>
-    public static void LaunchUninstallWorker()
+    public static void LaunchUninstallWorker(bool quiet = false)
     {
         string worker = Path.Combine(Path.GetTempPath(), "DradaTo-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe");
         File.Copy(Environment.ProcessPath!, worker, true);
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(worker)
+        var start = new System.Diagnostics.ProcessStartInfo(worker)
         {
             UseShellExecute = true,
             ArgumentList = { "--uninstall-worker", InstallPath }
-        });
+        };
+        if (quiet) start.ArgumentList.Add("--quiet");
+        System.Diagnostics.Process.Start(start);
     }
 
-    public static void UninstallWorker(string requestedPath)
+    /// <summary>
+    /// Quiet mode, for unattended removal, neither asks nor reports in a message box.
+    /// </summary>
+    public static void UninstallWorker(string requestedPath, bool quiet = false)
     {
         // The path arrives on the command line, so only the exact computed install folder is ever
         // deleted.
         if (!IsExpectedInstallPath(requestedPath))
         {
-            System.Windows.Forms.MessageBox.Show("The DradaTo install location could not be verified.", "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            if (!quiet) System.Windows.Forms.MessageBox.Show("The DradaTo install location could not be verified.", "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             return;
         }
         string message = "Remove DradaTo and its shortcuts? Account data stored on devbench.example will not be deleted.";
-        if (System.Windows.Forms.MessageBox.Show(message, "Uninstall DradaTo", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
+        if (!quiet && System.Windows.Forms.MessageBox.Show(message, "Uninstall DradaTo", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
         try
         {
             string startShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "DradaTo.lnk");
@@ -109,11 +114,11 @@ internal static class InstallService
             // false: a missing key is not an error.
             Registry.CurrentUser.DeleteSubKeyTree(RegistryPath, false);
             if (Directory.Exists(requestedPath)) Directory.Delete(requestedPath, true);
-            System.Windows.Forms.MessageBox.Show("DradaTo was removed.", "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            if (!quiet) System.Windows.Forms.MessageBox.Show("DradaTo was removed.", "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
         catch (Exception ex)
         {
-            System.Windows.Forms.MessageBox.Show("DradaTo could not be completely removed.\n\n" + ex.Message, "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+            if (!quiet) System.Windows.Forms.MessageBox.Show("DradaTo could not be completely removed.\n\n" + ex.Message, "DradaTo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
     }
 
@@ -169,9 +174,9 @@ internal static class InstallService
         key.SetValue("DisplayIcon", ExecutablePath);
         key.SetValue("InstallLocation", InstallPath);
         // Both commands start the copied setup in --uninstall mode, which hands off to a temp
-        // worker.
+        // worker; the quiet one adds --quiet, so the worker removes DradaTo without asking.
         key.SetValue("UninstallString", '"' + UninstallerPath + "\" --uninstall");
-        key.SetValue("QuietUninstallString", '"' + UninstallerPath + "\" --uninstall");
+        key.SetValue("QuietUninstallString", '"' + UninstallerPath + "\" --uninstall --quiet");
         // Hides Modify and Repair in the installed-apps list.
         key.SetValue("NoModify", 1, RegistryValueKind.DWord);
         key.SetValue("NoRepair", 1, RegistryValueKind.DWord);

@@ -119,7 +119,7 @@ internal sealed class InstallerForm : Form
     /// <summary>
     /// async void event handler: the try/catch is what keeps an install failure from escaping.
     /// Every input is disabled first so a second click or Cancel cannot start or abandon a run
-    /// midway.
+    /// midway; OnFormClosing keeps the window's own close button from doing so too.
     /// </summary>
     private async void InstallClicked(object? sender, EventArgs e)
     {
@@ -158,6 +158,16 @@ internal sealed class InstallerForm : Form
             _cancel.Enabled = true;
             _desktopShortcut.Enabled = true;
         }
+    }
+
+    /// <summary>
+    /// The Install button is disabled only while an install runs, so a close asked for by the user
+    /// then is refused.
+    /// </summary>
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        if (!_install.Enabled && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+        base.OnFormClosing(e);
     }
 
     /// <summary>
