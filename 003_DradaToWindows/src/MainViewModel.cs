@@ -701,13 +701,21 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (control is null) return;
         var dialog = new OpenFileDialog { CheckFileExists = true, Multiselect = control.Multiple, Title = control.Label };
         if (dialog.ShowDialog() != true) return;
-        LoadControlFiles(control, dialog.FileNames.Select(path => new NativeInputFile(Path.GetFileName(path), File.ReadAllBytes(path))).ToList());
+        List<NativeInputFile> files;
+        try
+        {
+            // The combined size is checked before anything is read, so files over the limit are
+            // never loaded into memory; a locked or unreadable file is reported, not thrown.
+            if (dialog.FileNames.Sum(path => new FileInfo(path).Length) > 100L * 1024L * 1024L) { StatusMessage = "Selected files exceed the 100 MB local limit."; return; }
+            files = dialog.FileNames.Select(path => new NativeInputFile(Path.GetFileName(path), File.ReadAllBytes(path))).ToList();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { StatusMessage = exception.Message; return; }
+        LoadControlFiles(control, files);
     }
 
     private void LoadControlFiles(ToolControlViewModel control, List<NativeInputFile> files)
     {
-        // The 100 MB limit is checked only after every file has been read into memory, and it
-        // applies to the combined size of all selected files.
+        // The 100 MB limit applies to the combined size of all selected files.
         if (files.Sum(file => file.Data.Length) > 100L * 1024L * 1024L)
         {
             StatusMessage = "Selected files exceed the 100 MB local limit.";
@@ -742,7 +750,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     private async Task AddToWorkspaceAsync()
     {
-        if (SelectedTool is null) return;
+        if (SelectedTool is not { } tool) return;
         // A new favorite goes to the front of the list. A tool is never added twice, either to the
         // favorites or to the group.
         if (!_profile.Favorites.Contains(SelectedTool.Slug)) _profile.Favorites.Insert(0, SelectedTool.Slug);
@@ -753,7 +761,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (!group.Tools.Contains(SelectedTool.Slug)) group.Tools.Add(SelectedTool.Slug);
         RefreshWorkspace();
         await SaveProfileAsync();
-        StatusMessage = "Added " + SelectedTool.Title + " to My Workspace";
+        // The tool is the one added, even if another view is open by now; a failed sync keeps
+        // its message.
+        if (SyncLabel != "Sync paused") StatusMessage = "Added " + tool.Title + " to My Workspace";
     }
 
     private async Task SaveProfileAsync()
@@ -810,10 +820,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     {
         var dialog = new OpenFileDialog { Title = "Open a local file in DradaTo", Filter = "Developer files|*.json;*.txt;*.sql;*.xml;*.yaml;*.yml;*.csv;*.log;*.env;*.md;*.html;*.css;*.js|All files|*.*" };
         if (dialog.ShowDialog() != true) return;
-        var bytes = File.ReadAllBytes(dialog.FileName);
-        // The 50 MB check also happens after the whole file has been read. Note that this limit
-        // differs from the 100 MB limit used for control files.
-        if (bytes.Length > 50 * 1024 * 1024) { StatusMessage = "Files are limited to 50 MB in this version."; return; }
+        byte[] bytes;
+        try
+        {
+            // The 50 MB check happens before the file is read. Note that this limit differs from
+            // the 100 MB limit used for control files.
+            if (new FileInfo(dialog.FileName).Length > 50 * 1024 * 1024) { StatusMessage = "Files are limited to 50 MB in this version."; return; }
+            bytes = File.ReadAllBytes(dialog.FileName);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { StatusMessage = exception.Message; return; }
         // Data Lab keeps the file and the SQL query apart, so the file goes to its file control.
         if (SelectedTool?.Slug == "datalab" && ToolControls.FirstOrDefault(control => control.Key == "datalab-file") is { } dataFile)
         {

@@ -12,7 +12,7 @@ public sealed class ToolControlViewModel : ObservableObject
         Capability = capability;
         // Key falls back from Id to Name to "kind-label", e.g. "text-Email".
         Key = capability.Id ?? capability.Name ?? $"{capability.Kind}-{capability.Label ?? capability.Placeholder ?? "control"}";
-        Label = capability.Label ?? Humanize(Key);
+        Label = capability.Label ?? Humanize(Key, capability.Id is null && capability.Name is null);
         // Without a default, the first option's value is preselected; otherwise the value is
         // empty.
         _value = capability.Default ?? capability.Options?.FirstOrDefault()?.Value ?? "";
@@ -86,9 +86,10 @@ public sealed class ToolControlViewModel : ObservableObject
     private static bool IsTrue(string value) => value.Equals("true", StringComparison.OrdinalIgnoreCase) || value is "1" or "yes" or "on" or "checked";
 
     /// <summary>
-    /// Drops the first dash segment: "text-user-name" becomes "User Name".
+    /// Drops the first dash segment only when it is the kind of a "kind-label" key: "text-user-name"
+    /// and an id "user-name" both become "User Name".
     /// </summary>
-    private static string Humanize(string key) => string.Join(' ', key.Split('-', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(value => char.ToUpperInvariant(value[0]) + value[1..]));
+    private static string Humanize(string key, bool kindFirst) => string.Join(' ', key.Split('-', StringSplitOptions.RemoveEmptyEntries).Skip(kindFirst ? 1 : 0).Select(value => char.ToUpperInvariant(value[0]) + value[1..]));
 }
 
 public sealed record ToolActionViewModel(ToolActionCapability Capability)
