@@ -346,17 +346,18 @@ public static class DeveloperWorkflowNativeTools
         // by any line containing "!:" followed by whitespace, not just commit subjects.
         var breaking = Regex.IsMatch(diff, "BREAKING[ -]CHANGE|^[^\\n]*!:\\s", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         var groups = new Dictionary<string, List<string>>(StringComparer.Ordinal) { ["Added"] = [], ["Fixed"] = [], ["Changed"] = [], ["Security"] = [], ["Other"] = [] };
-        // Every non-empty line is a candidate subject; an optional 7–40 hex hash prefix is
-        // dropped, and the conventional type, scope and "!" are optional.
+        // Every non-empty line is a candidate subject; the indent git log gives a message and an
+        // optional 7–40 hex hash prefix are dropped, and the conventional type, scope and "!" are
+        // optional.
         var hunk = false;
-        var commitPattern = new Regex(@"^(?:[a-f0-9]{7,40}\s+)?(?:(feat|fix|docs|refactor|perf|test|build|ci|chore|security)(?:\([^)]+\))?(!)?\s*:\s*)?([^\n]+)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        var commitPattern = new Regex(@"^[ \t]*(?:[a-f0-9]{7,40}\s+)?(?:(feat|fix|docs|refactor|perf|test|build|ci|chore|security)(?:\([^)]+\))?(!)?\s*:\s*)?([^\n]+)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         foreach (Match match in commitPattern.Matches(diff))
         {
             // Diff headers (file modes included), hunk lines, added, removed and unchanged context
-            // lines and git log metadata are skipped, so only message-like lines remain. A hunk
-            // runs from its @@ line to the next diff or commit header.
+            // lines, "\ No newline" markers and git log metadata are skipped, so only message-like
+            // lines remain. A hunk runs from its @@ line to the next diff or commit header.
             if (match.Value.StartsWith("@@", StringComparison.Ordinal)) hunk = true; else if (match.Value.StartsWith("diff --git", StringComparison.Ordinal) || match.Value.StartsWith("commit ", StringComparison.Ordinal)) hunk = false;
-            var subject = match.Groups[3].Value.Trim(); if (subject.Length == 0 || (hunk && match.Value.StartsWith(' ')) || Regex.IsMatch(subject, "^(?:(?:new|deleted) file mode|old mode|new mode) ") || subject.StartsWith("diff --git", StringComparison.Ordinal) || subject.StartsWith("index ", StringComparison.Ordinal) || subject.StartsWith("+++", StringComparison.Ordinal) || subject.StartsWith("---", StringComparison.Ordinal) || subject.StartsWith("@@", StringComparison.Ordinal) || subject.StartsWith("+", StringComparison.Ordinal) || subject.StartsWith("-", StringComparison.Ordinal) || subject.StartsWith("Author:", StringComparison.Ordinal) || subject.StartsWith("Date:", StringComparison.Ordinal) || subject.StartsWith("commit ", StringComparison.Ordinal)) continue;
+            var subject = match.Groups[3].Value.Trim(); if (subject.Length == 0 || (hunk && match.Value[0] is ' ' or '\\') || Regex.IsMatch(subject, "^(?:(?:new|deleted) file mode|old mode|new mode) ") || subject.StartsWith("diff --git", StringComparison.Ordinal) || subject.StartsWith("index ", StringComparison.Ordinal) || subject.StartsWith("+++", StringComparison.Ordinal) || subject.StartsWith("---", StringComparison.Ordinal) || subject.StartsWith("@@", StringComparison.Ordinal) || subject.StartsWith("+", StringComparison.Ordinal) || subject.StartsWith("-", StringComparison.Ordinal) || subject.StartsWith("Author:", StringComparison.Ordinal) || subject.StartsWith("Date:", StringComparison.Ordinal) || subject.StartsWith("commit ", StringComparison.Ordinal)) continue;
             // Lines without a recognised type go to Other; the type is matched without regard to
             // case.
             var kind = match.Groups[1].Value.ToLowerInvariant(); var bucket = kind switch { "feat" => "Added", "fix" => "Fixed", "security" => "Security", "perf" or "docs" or "test" or "refactor" or "build" or "chore" or "ci" => "Changed", _ => "Other" };

@@ -76,10 +76,10 @@ public class FormatAndWorkflowToolTests
     }
 
     [Fact]
-    public void ReleaseNotesSkipContextLinesAndModeHeadersOfADiff()
+    public void ReleaseNotesGroupGitLogMessagesAndSkipTheDiffLines()
     {
-        var result = Run("gitrelease", "diff --git a/x.js b/x.js\nold mode 100644\nnew mode 100755\n--- a/x.js\n+++ b/x.js\n@@ -1,2 +1,2 @@\n keep();\n-old();\n+fresh();");
-        Assert.Equal("# Release Notes\n\n## Files Changed\n- `x.js`", Lines(result.Output));
+        var result = Run("gitrelease", "commit 0123456789abcdef0123456789abcdef01234567\nAuthor: A <a@x>\n\n    fix: keep the cache\n\ndiff --git a/x.js b/x.js\nold mode 100644\nnew mode 100755\n--- a/x.js\n+++ b/x.js\n@@ -1,2 +1,2 @@\n keep();\n-old();\n+fresh();\n\\ No newline at end of file");
+        Assert.Equal("# Release Notes\n\n## Fixed\n- keep the cache\n\n## Files Changed\n- `x.js`", Lines(result.Output));
     }
 
     [Fact]
