@@ -39,14 +39,15 @@ internal static class DataRecipeStore
         var cleaned = name.Trim();
         if (cleaned.Length == 0) throw new ArgumentException("Enter a recipe name before saving.");
         var recipes = All(forWrite: true).ToList();
+        // Names longer than 80 characters are cut to 80, and a stored name is matched in that form.
+        var stored = cleaned[..Math.Min(cleaned.Length, 80)];
         // An existing id is kept in this order: the replace id, then a case-insensitive name
         // match, then a new id, so renaming keeps identity and saving a duplicate name overwrites.
         var id = recipes.FirstOrDefault(item => item.Id == replace)?.Id
-            ?? recipes.FirstOrDefault(item => item.Name.Equals(cleaned[..Math.Min(cleaned.Length, 80)], StringComparison.OrdinalIgnoreCase))?.Id
+            ?? recipes.FirstOrDefault(item => item.Name.Equals(stored, StringComparison.OrdinalIgnoreCase))?.Id
             ?? "recipe-" + Guid.NewGuid().ToString("N");
-        // Names longer than 80 characters are cut to 80; UpdatedAt is Unix seconds, so saves in
-        // the same second tie and fall back to name order.
-        var saved = new SavedDataRecipe(id, cleaned[..Math.Min(cleaned.Length, 80)], payload, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+        // UpdatedAt is Unix seconds, so saves in the same second tie and fall back to name order.
+        var saved = new SavedDataRecipe(id, stored, payload, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         recipes.RemoveAll(item => item.Id == id);
         recipes.Add(saved);
         Write(recipes);
