@@ -67,7 +67,7 @@ public static class CalculatorNativeTools
         var termValue     = options.NumberValue("interest-term",          10);
         var termYears     = options.Value("interest-term-unit", "years") switch { "months" => termValue / 12.0, _ => termValue };
         var contribution  = options.NumberValue("interest-contribution",   0);
-        var contribution_frequency = options.Value("interest-contribution-frequency", "monthly");
+        var contributionFrequency = options.Value("interest-contribution-frequency", "monthly");
         var interestType  = options.Value("interest-type",        "compound");
         var compounding   = options.Value("interest-compounding", "monthly");
         if (principal < 0 || annualRate <= -1 || termYears <= 0 || termYears > 200 || contribution < 0)
@@ -86,7 +86,7 @@ public static class CalculatorNativeTools
             var elapsedYears = (period - 1) / (double)periodsPerYear;
             if (interestType == "compound") balance *= 1 + annualRate / periodsPerYear;
             else                            balance += principal * annualRate / periodsPerYear;
-            var addContribution = contribution_frequency switch
+            var addContribution = contributionFrequency switch
             {
                 "none"    => false,
                 "annual"  => period % periodsPerYear == 0,
@@ -96,7 +96,7 @@ public static class CalculatorNativeTools
             {
                 // Monthly deposits that fall in a longer period (annual compounding) are all made
                 // together, e.g. twelve at once for each annual period.
-                var deposit = contribution_frequency is "none" or "annual" ? contribution : contribution * Math.Max(1, 12 / periodsPerYear);
+                var deposit = contributionFrequency is "none" or "annual" ? contribution : contribution * Math.Max(1, 12 / periodsPerYear);
                 balance     += deposit;
                 contributed += deposit;
                 if (interestType == "simple")
