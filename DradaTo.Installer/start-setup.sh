@@ -13,7 +13,7 @@ fi
 
 rm -rf publish/DradaTo publish/setup
 dotnet publish DradaTo.Windows -r win-x64 --self-contained false -o publish/DradaTo
-dotnet build 002_Installer -o publish/setup
+dotnet build DradaTo.Installer -o publish/setup
 (cd publish/DradaTo && python3 -m zipfile -c ../setup/payload.zip *)
 gcc -shared -fPIC -O2 -o stubs/ole32/libole32.so stubs/ole32/ole32.c
 export LD_LIBRARY_PATH="$PWD/stubs/ole32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
