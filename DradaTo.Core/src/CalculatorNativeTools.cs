@@ -126,7 +126,7 @@ public static class CalculatorNativeTools
             var hosts = (int)options.NumberValue("subnet-value", 50);
             if (hosts <= 0) throw new ArgumentException("Required hosts must be greater than zero.");
             var hostBits = 0;
-            while (hostBits < 32 && (ulong)(hostBits == 0 ? 1 : hostBits == 1 ? 2 : (1L << hostBits) - 2) < (ulong)hosts) hostBits++;
+            while (hostBits < 32 && (hostBits == 0 ? 1 : hostBits == 1 ? 2 : (1L << hostBits) - 2) < hosts) hostBits++;
             var prefix = 32 - hostBits;
             // A smaller prefix means a larger block than the parent, so the request cannot fit.
             if (prefix < subnet.Prefix) throw new ArgumentException("The requested host count does not fit inside the parent CIDR.");
